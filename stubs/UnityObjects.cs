@@ -366,10 +366,11 @@ public static class Frames
 
     private static void DestroyTree(Transform node)
     {
+        foreach (var component in node.gameObject.components.Where(c => c != node).ToArray())
+            DestroyComponent(component);
         foreach (var child in node.children.ToArray())
             DestroyTree(child);
-        foreach (var component in node.gameObject.components.ToArray())
-            DestroyComponent(component);
+        node.destroyed = true;
         node.SetParent(null, false);
         node.gameObject.destroyed = true;
         objects.Remove(node.gameObject);
