@@ -96,15 +96,38 @@ foreach (string name in new[] { "furret_walk", "bouncing_seal", "flower_man_batt
     Console.WriteLine($"{dance.displayName}: camera pivot height before {pivot.localPosition.y:F2}");
     local.PerformEmote(dance);
     remote.PerformEmote(dance);
+    if (name == "furret_walk")
+    {
+        // 30 s of dancing, the remote player walking for the first two; each phase change is shown.
+        var phases = new System.Collections.Generic.Dictionary<MonoBehaviour, object>();
+        for (int frame = 0; frame < 1800; frame++)
+        {
+            if (frame is >= 40 and < 120)
+                remote.transform.position += new Vector3(0f, 0f, 0.03f);
+            Frames.Run();
+            foreach (var player in new EmoteController[] { local, remote })
+            foreach (var furret in player.GetComponentsInChildren<MonoBehaviour>().Where(b => b.GetType().Name == "FurretFollower"))
+            {
+                var phase = furret.GetType().GetProperty("Phase", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(furret);
+                if (!phases.TryGetValue(furret, out var last) || !Equals(last, phase))
+                    Console.WriteLine($"  {Time.time,5:F2} s {player.name}: {phase} at {furret.transform.position} (dancer at {player.transform.position})");
+                phases[furret] = phase;
+            }
+        }
+        local.StopPerformingEmote();
+        remote.StopPerformingEmote();
+        Frames.Run();
+        Console.WriteLine($"  stopped: helpers left: local {Helpers(local)}, remote {Helpers(remote)}");
+        continue;
+    }
     Frames.Run(90);
     Console.WriteLine($"  during {pivot.localPosition.y:F2}, camera container at {ThirdPersonEmoteController.localPlayerCameraContainer.position}");
     foreach (var player in new EmoteController[] { local, remote })
         foreach (var follower in player.GetComponentsInChildren<MonoBehaviour>().Where(b => b.GetType().Namespace == "Dancing"))
         {
-            var phase = follower.GetType().GetProperty("Phase", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(follower);
             var props = follower.GetComponentsInChildren<MeshRenderer>().Where(r => r.transform != follower.transform)
                 .Select(r => $"{r.name} at {r.transform.position}");
-            Console.WriteLine($"  {player.name}: {follower.GetType().Name} {phase} at {follower.transform.position}"
+            Console.WriteLine($"  {player.name}: {follower.GetType().Name} at {follower.transform.position}"
                 + $" (left hand {Bone(player, "hand.L").position}, right hand {Bone(player, "hand.R").position}) {string.Join(", ", props)}");
         }
     local.StopPerformingEmote();
@@ -116,6 +139,7 @@ foreach (string name in new[] { "furret_walk", "bouncing_seal", "flower_man_batt
 Console.WriteLine("\n== Tear-down ==");
 local.PerformEmote(Emote("furret_walk"));
 Frames.Run();
+Console.WriteLine("Dancing the Furret Walk: helpers " + Helpers(local));
 UnityEngine.Object.Destroy(dancing.gameObject);
 Frames.Run();
 Console.WriteLine($"Plug-in destroyed: helpers left {Helpers(local)}, methods still patched {Harmony.GetAllPatchedMethods().Count(m => Harmony.GetPatchInfo(m).Owners.Count > 0)}");
