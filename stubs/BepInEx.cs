@@ -36,15 +36,11 @@ namespace BepInEx
 
         public BepInDependency(string DependencyGUID, string MinimumDependencyVersion)
         {
-            this.DependencyGUID = DependencyGUID;
         }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
-            this.DependencyGUID = DependencyGUID;
         }
-
-        public string DependencyGUID { get; }
     }
 
     public sealed class PluginInfo

@@ -48,7 +48,6 @@ namespace UnityEngine
         public AudioClip clip { get; set; }
         public bool mute { get; set; }
         public bool loop { get; set; }
-        public float volume { get; set; } = 1f;
         public float spatialBlend { get; set; }
         public float maxDistance { get; set; } = 500f;
         public int timeSamples { get; set; }

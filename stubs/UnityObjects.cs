@@ -36,7 +36,6 @@ public class Object
     public static bool operator !=(Object a, Object b) => !(a == b);
     public override bool Equals(object other) => other is Object value && this == value;
     public override int GetHashCode() => base.GetHashCode();
-    public override string ToString() => name;
 
     /// <summary>Destruction waits for the end of the current frame, as in Unity.</summary>
     public static void Destroy(Object obj)
