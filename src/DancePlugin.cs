@@ -142,7 +142,7 @@ namespace Dancing {
                     // Seat rockers intentionally remain locked to their chair;
                     // the other appended dances remain performable while walking.
                     appendedEmote.canMoveWhileEmoting =
-                        id == "furret_walk" || id == "bouncing_seal";
+                        id != "rockefeller_street" && id != "specialist";
                     count++;
                     LoadSoundtracks(
                         appendedEmote, appendedClip.BundlePath);

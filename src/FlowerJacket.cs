@@ -26,7 +26,7 @@ internal sealed class FlowerJacket : IDisposable
     /// </summary>
     static FlowerJacket active;
     internal readonly UnlockableEmote Emote;
-    readonly Harmony hooks = new("local.dancing.flowerjacket");
+    readonly Harmony hooks = new("local.dancing.flowerjacket." + Guid.NewGuid());
     readonly Dictionary<EmoteController, FlowerJacketFollower> owners = new();
     Mesh[] frames;
     float cycleSeconds;

@@ -30,7 +30,7 @@ namespace Dancing
         /// </summary>
         internal float CycleSeconds { get; private set; }
         private readonly UnlockableEmote emote;
-        private readonly Harmony hooks = new Harmony("local.dancing.furret");
+        private readonly Harmony hooks = new Harmony("local.dancing.furret." + Guid.NewGuid());
         /// <summary>
         /// At most one follower per controller; Add in AfterBegin would throw on a second entry, so
         /// AfterBegin calls Remove first.

@@ -21,7 +21,7 @@ internal sealed class PlagueProps : IDisposable
 {
     static PlagueProps active;
     internal readonly UnlockableEmote Emote;
-    readonly Harmony hooks = new("local.dancing.plagueprops");
+    readonly Harmony hooks = new("local.dancing.plagueprops." + Guid.NewGuid());
     readonly Dictionary<EmoteController, PlaguePropsFollower> owners = new();
     /// <summary>
     /// Every created material, so Dispose destroys them even if loading stops partway.

@@ -77,7 +77,7 @@ public sealed class PlaguePropsFollower : MonoBehaviour
         // In first-person emote view the local player's hat is hidden while it stays within 0.3
         // torso-scaled units of the head seat, and shown once lifted farther away.
         hat.enabled = !local || !ThirdPersonEmoteController.firstPersonEmotesEnabled
-            || Vector3.Distance(hat.transform.position, onHead) >= 0.3f * scale / data.TorsoLength;
+            || Vector3.Distance(hat.transform.position, onHead) >= 0.3f * scale;
         cane.SetPositionAndRotation(right.position + right.rotation * (scale * data.RightGrip.position),
                                     right.rotation * data.RightGrip.rotation);
     }

@@ -23,9 +23,9 @@ namespace Dancing
         private readonly Func<Transform> getCameraContainer;
         private readonly FieldInfo orbitField;
         /// <summary>
-        /// UnpatchSelf in Dispose removes only the patches made under this Harmony id.
+        /// UnpatchSelf in Dispose removes only the patches made under this instance's own Harmony id.
         /// </summary>
-        private readonly Harmony hooks = new Harmony("local.dancing.seal");
+        private readonly Harmony hooks = new Harmony("local.dancing.seal." + Guid.NewGuid());
         private EmoteController orbitOwner;
         private Transform orbitPivot;
         private Transform pivotParent;

@@ -27,7 +27,7 @@ internal sealed class SharedDanceMusic : IDisposable
     /// </summary>
     private static SharedDanceMusic active;
 
-    private readonly Harmony hooks = new("local.dancing.sharedmusic");
+    private readonly Harmony hooks = new("local.dancing.sharedmusic." + Guid.NewGuid());
     /// <summary>
     /// One track per registered clip; voices are matched by the clip their source holds.
     /// </summary>
@@ -124,7 +124,6 @@ internal sealed class SharedDanceMusic : IDisposable
             {
                 return;
             }
-            voice.MutedByMix = false;
             active.Remove(voice);
         }
         if (!__result)

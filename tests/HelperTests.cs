@@ -213,6 +213,16 @@ public class HelperTests : Host
     }
 
     [Fact]
+    public void AFailedSecondJacketLeavesTheRunningOneHooked()
+    {
+        StartWithPlaceholders();
+        Assert.Throws<FileNotFoundException>(() => new FlowerJacket(Emote("flower_man_battle_idle"), Folder));
+        var player = Spawn(Vector3.zero);
+        player.PerformEmote(Emote("flower_man_battle_idle"));
+        Assert.NotNull(Follower<FlowerJacketFollower>(player));
+    }
+
+    [Fact]
     public void FurretPicksFramesAndLiftsOnKnownNumbers()
     {
         Placeholder("furret_walk.png");

@@ -71,7 +71,7 @@ public abstract class Host : IDisposable
     protected static T Follower<T>(EmoteController owner) => owner.GetComponentsInChildren<T>(true).SingleOrDefault();
 
     protected static bool Patched(string harmonyId) => Harmony.GetAllPatchedMethods()
-        .Any(m => Harmony.GetPatchInfo(m).Owners.Contains(harmonyId));
+        .Any(m => Harmony.GetPatchInfo(m).Owners.Any(owner => owner.StartsWith(harmonyId + ".")));
 
     public void Dispose()
     {

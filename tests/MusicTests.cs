@@ -125,6 +125,18 @@ public class MusicTests : Host
         Assert.True(far.mute);
     }
 
+    [Fact]
+    public void AResyncedMutedVoiceStaysInTheMix()
+    {
+        var dancers = Dancers(2f, 6f);
+        Assert.True(Source(dancers[1]).mute);
+        dancers[1].SyncWithEmoteController(dancers[0]);
+        dancers[1].transform.position = new Vector3(1f, 0f, 0f);
+        Frames.Run();
+        Assert.False(Source(dancers[1]).mute);
+        Assert.True(Source(dancers[0]).mute);
+    }
+
     [Theory]
     [InlineData(true, 500)]
     [InlineData(false, 999)]
