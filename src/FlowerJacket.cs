@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using BepInEx;
 using HarmonyLib;
 using TooManyEmotes;
 using UnityEngine;

@@ -7,7 +7,6 @@
  * ClearanceLift. Dispose unpatches the hooks, removes the followers and destroys every mesh, the
  * material and the texture it created.
  */
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;

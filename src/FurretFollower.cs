@@ -8,7 +8,6 @@
  * other than the local player it also turns the head bone while orbiting, and OnDisable undoes
  * that turn.
  */
-using System.Collections.Generic;
 using TooManyEmotes;
 using TooManyEmotes.Patches;
 using UnityEngine;
