@@ -223,8 +223,8 @@ namespace Dancing
 
         private void Draw(float dt)
         {
-            var shoulders = owner.transform;
-            var forward = Vector3.ProjectOnPlane(shoulders.forward, Vector3.up).normalized;
+            var root = owner.transform;
+            var forward = Vector3.ProjectOnPlane(root.forward, Vector3.up).normalized;
             // If the dancer faces straight up or down, the flattened forward is near zero, so
             // world forward is used instead.
             if (forward.sqrMagnitude < 0.5f)
@@ -334,7 +334,7 @@ namespace Dancing
             if (onRoute)
                 PlaceOnSuit(forward, right, out pos, out facing);
             else
-                pos = shoulders.position + right * offset.x + forward * offset.y;
+                pos = root.position + right * offset.x + forward * offset.y;
             // Ground snapping and leveling apply off the route and on its lowest 45%; higher up
             // only the spline is used.
             bool groundBlend = !onRoute || heightOnRoute < 0.45f;
@@ -374,14 +374,14 @@ namespace Dancing
             coat.enabled = !(localPlayer && ThirdPersonEmoteController.firstPersonEmotesEnabled && onRoute && heightOnRoute > 0.55f);
             // Converts normalized playback into seconds so that mesh frames stay in step with the
             // dance.
-            float dt0 = owner.currentAnimationTimeNormalized * dance.animationClip.length;
+            float animationSeconds = owner.currentAnimationTimeNormalized * dance.animationClip.length;
             // Uses the perch mesh when perched, settling frames above 0.86 of the route, and
             // otherwise the dance frame.
             var frame = Phase == Movement.Perch
                 ? model.PerchMesh
                 : onRoute && heightOnRoute >= 0.86f
                     ? model.SettlingMesh(Mathf.InverseLerp(0.86f, 1f, heightOnRoute))
-                    : model.MeshAt(dt0);
+                    : model.MeshAt(animationSeconds);
             if (groundBlend)
             {
                 Vector3 scale = transform.lossyScale;
