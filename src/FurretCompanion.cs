@@ -69,9 +69,9 @@ namespace Dancing
                 material = new Material(shader) { name = "Furret", color = Color.white };
                 // Picks the colour-texture slot that the chosen shader actually has:
                 // _BaseColorMap, then _UnlitColorMap, then _MainTex.
-                string color = material.HasProperty("_BaseColorMap") ? "_BaseColorMap" :
+                string slot = material.HasProperty("_BaseColorMap") ? "_BaseColorMap" :
                     (material.HasProperty("_UnlitColorMap") ? "_UnlitColorMap" : "_MainTex");
-                material.SetTexture(color, texture);
+                material.SetTexture(slot, texture);
                 if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", 0.18f);
 
                 HarmonyMethod begin = new HarmonyMethod(typeof(FurretCompanion), nameof(AfterBegin));
@@ -95,16 +95,16 @@ namespace Dancing
         private void LoadFrames(string path)
         {
             using FileStream file = File.OpenRead(path);
-            using BinaryReader stream = new BinaryReader(file);
-            string magic = Encoding.ASCII.GetString(stream.ReadBytes(8));
+            using BinaryReader reader = new BinaryReader(file);
+            string magic = Encoding.ASCII.GetString(reader.ReadBytes(8));
             bool hasPerch = magic == "FURMESH2";
             if (!hasPerch && magic != "FURMESH1")
                 throw new InvalidDataException("Unrecognized Furret mesh.");
 
-            int vertexCount = stream.ReadInt32();
-            int indexCount = stream.ReadInt32();
-            int stepFrames = stream.ReadInt32();
-            CycleSeconds = stream.ReadSingle();
+            int vertexCount = reader.ReadInt32();
+            int indexCount = reader.ReadInt32();
+            int stepFrames = reader.ReadInt32();
+            CycleSeconds = reader.ReadSingle();
             // The exact-length check ties every count to the file size. For example, 1000
             // vertices, 3000 indices, 8 stride frames and a perch need 24 + 8000 + 12000 +
             // 24·1000·9 = 236024 bytes. The negated comparison also rejects a NaN cycle length.
@@ -118,11 +118,11 @@ namespace Dancing
 
             Vector2[] uv = new Vector2[vertexCount];
             for (int i = 0; i < vertexCount; i++)
-                uv[i] = new Vector2(stream.ReadSingle(), stream.ReadSingle());
+                uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle());
             int[] indices = new int[indexCount];
             for (int i = 0; i < indexCount; i++)
             {
-                int value = stream.ReadInt32();
+                int value = reader.ReadInt32();
                 if (value < 0 || value >= vertexCount) throw new InvalidDataException("Invalid Furret triangle.");
                 indices[i] = value;
             }
@@ -135,8 +135,8 @@ namespace Dancing
             {
                 for (int i = 0; i < vertexCount; i++)
                 {
-                    points[i] = new Vector3(stream.ReadSingle(), stream.ReadSingle(), stream.ReadSingle());
-                    normals[i] = new Vector3(stream.ReadSingle(), stream.ReadSingle(), stream.ReadSingle());
+                    points[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
+                    normals[i] = new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
                 }
                 if (frame < stepFrames)
                 {
