@@ -56,7 +56,7 @@ namespace Dancing {
         /// Set after the first successful swap, so at most one legacy entry is replaced per run.
         /// </summary>
         private bool upgradedLegacyHip;
-        private FurretCompanion companions;
+        private FurretCompanion furretCompanion;
         private SealPlayback sealPlayback;
         private FlowerJacket flowerJacket;
         private PlagueProps plagueProps;
@@ -155,7 +155,7 @@ namespace Dancing {
                         // Helpers receive the bundle's folder so they can find their own assets
                         // there; rockefeller_street and specialist get no helper.
                         if (id == "furret_walk") {
-                            companions = new FurretCompanion(
+                            furretCompanion = new FurretCompanion(
                                 appendedEmote,
                                 Path.GetDirectoryName(appendedClip.BundlePath));
                         } else if (id == "bouncing_seal") {
@@ -185,12 +185,12 @@ namespace Dancing {
 
         /// <summary>
         /// Returns how many regular emotes were newly registered from this bundle; upgrades and
-        /// held-back clips are not counted. keepModifiedClips decides how the bundle is unloaded.
+        /// held-back clips are not counted. clipsInUse decides how the bundle is unloaded.
         /// </summary>
         private int LoadBundle(string path) {
             AssetBundle bundle = null;
             int result = 0;
-            bool keepModifiedClips = false;
+            bool clipsInUse = false;
             try {
                 bundle = AssetBundle.LoadFromFile(path);
                 if (bundle == null) {
@@ -227,7 +227,7 @@ namespace Dancing {
                     if (EmotesManager.allUnlockableEmotesDict.TryGetValue(
                             clip.name, out existing)) {
                         if (UpgradeLegacyHip(existing, clip)) {
-                            keepModifiedClips = true;
+                            clipsInUse = true;
                             LoadSoundtracks(existing, path);
                             Logger.LogInfo(
                                 "Updated the standalone Hip to Be Square " +
@@ -248,7 +248,7 @@ namespace Dancing {
                                 BundlePath = path
                             });
                             // Marks the clip as in use so the final Unload keeps it alive.
-                            keepModifiedClips = true;
+                            clipsInUse = true;
                         }
                         else {
                             Logger.LogWarning(
@@ -261,7 +261,7 @@ namespace Dancing {
                     // RegisterClip adds the name to the emote dictionary, so the same clip name in
                     // a later bundle takes the already-registered branch.
                     UnlockableEmote emote = RegisterClip(clip);
-                    keepModifiedClips = true;
+                    clipsInUse = true;
                     result++;
                     LoadSoundtracks(emote, path);
                     Logger.LogInfo(
@@ -280,7 +280,7 @@ namespace Dancing {
                     // which registered clips need; once any clip is kept, every asset loaded from
                     // this bundle stays in memory. Unload(true) runs only when nothing was used
                     // and destroys everything loaded.
-                    bundle.Unload(!keepModifiedClips);
+                    bundle.Unload(!clipsInUse);
                 }
             }
             return result;
@@ -310,8 +310,8 @@ namespace Dancing {
             if (flowerJacket != null) {
                 flowerJacket.Dispose();
             }
-            if (companions != null) {
-                companions.Dispose();
+            if (furretCompanion != null) {
+                furretCompanion.Dispose();
             }
             if (sealPlayback != null) {
                 sealPlayback.Dispose();
