@@ -52,13 +52,13 @@ namespace Dancing
             {
                 var actor = typeof(EmoteController);
                 var player = typeof(EmoteControllerPlayer);
-                var played = typeof(SealPlayback);
-                var after = new HarmonyMethod(played, nameof(AfterBegin));
+                var self = typeof(SealPlayback);
+                var after = new HarmonyMethod(self, nameof(AfterBegin));
                 hooks.Patch(AccessTools.DeclaredMethod(actor, "PerformEmote"),
-                    prefix: new HarmonyMethod(played, nameof(BeforePerform)), postfix: after);
+                    prefix: new HarmonyMethod(self, nameof(BeforePerform)), postfix: after);
                 hooks.Patch(AccessTools.DeclaredMethod(actor, "SyncWithEmoteController"),
-                    prefix: new HarmonyMethod(played, nameof(BeforeSync)), postfix: after);
-                var end = new HarmonyMethod(played, nameof(BeforeEnd));
+                    prefix: new HarmonyMethod(self, nameof(BeforeSync)), postfix: after);
+                var end = new HarmonyMethod(self, nameof(BeforeEnd));
                 // All four end paths share one prefix, so the pivot is restored however the emote
                 // stops.
                 foreach (var name in new[] { "StopPerformingEmote", "ResetPerformingEmote", "OnDisable", "OnDestroy" })
@@ -66,8 +66,8 @@ namespace Dancing
                 // A finalizer runs even when TranslateAnimation throws, so the swapped camera
                 // target is put back.
                 hooks.Patch(AccessTools.DeclaredMethod(player, "TranslateAnimation"),
-                    prefix: new HarmonyMethod(played, nameof(HoldCameraTarget)),
-                    finalizer: new HarmonyMethod(played, nameof(RestoreCameraTarget)));
+                    prefix: new HarmonyMethod(self, nameof(HoldCameraTarget)),
+                    finalizer: new HarmonyMethod(self, nameof(RestoreCameraTarget)));
                 active = this;
             }
             catch
@@ -90,10 +90,9 @@ namespace Dancing
             // Release the previous anchor before choosing another.
             active.RestoreOrbit();
             var pivot = active.orbitField.GetValue(null) as Transform;
-            var mover = __instance.transform;
             // Adjusts the pivot only when it sits directly under this player, so RestoreOrbit
             // knows which parent to check.
-            if (!pivot || pivot.parent != mover)
+            if (!pivot || pivot.parent != __instance.transform)
                 return;
             active.orbitOwner = __instance;
             active.orbitPivot = pivot;
