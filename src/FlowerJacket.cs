@@ -110,12 +110,12 @@ internal sealed class FlowerJacket : IDisposable
             }
         }
         frames = new Mesh[frameCount];
-        var bind = new Vector3[vertices];
+        var positions = new Vector3[vertices];
         var pose = new Vector3[faces.Length];
         for (int frame = 0; frame < frameCount; frame++)
         {
-            for (int v = 0; v < vertices; v++) bind[v] = ReadVector(r);
-            for (int k = 0; k < faces.Length; k++) pose[k] = bind[faces[k]];
+            for (int v = 0; v < vertices; v++) positions[v] = ReadVector(r);
+            for (int k = 0; k < faces.Length; k++) pose[k] = positions[faces[k]];
             var mesh = frames[frame] = new Mesh { name = "Flower jacket " + frame, vertices = pose, uv = uv, triangles = triangle };
             mesh.RecalculateNormals();
             // Drops the CPU copy, so the meshes can no longer be read from script.

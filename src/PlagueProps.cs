@@ -63,7 +63,7 @@ internal sealed class PlagueProps : IDisposable
     static int Count(BinaryReader r, int maximum)
     {
         int value = r.ReadInt32();
-        if (value is < 1 || value > maximum) throw new InvalidDataException("Invalid Plague prop dimensions.");
+        if (value < 1 || value > maximum) throw new InvalidDataException("Invalid Plague prop dimensions.");
         return value;
     }
 
@@ -209,10 +209,10 @@ internal sealed class PlagueProps : IDisposable
 
     MeshRenderer CreateProp(GameObject root, string name, int slot)
     {
-        var value = new GameObject(name) { layer = root.layer };
-        value.transform.SetParent(root.transform, false);
-        value.AddComponent<MeshFilter>().sharedMesh = meshes[slot];
-        var renderer = value.AddComponent<MeshRenderer>();
+        var prop = new GameObject(name) { layer = root.layer };
+        prop.transform.SetParent(root.transform, false);
+        prop.AddComponent<MeshFilter>().sharedMesh = meshes[slot];
+        var renderer = prop.AddComponent<MeshRenderer>();
         renderer.sharedMaterials = surfaces[slot];
         return renderer;
     }
